@@ -62,8 +62,6 @@ namespace ValheimHub
     }
 
     /// <summary>What came back from one send, as decided by the classifier.</summary>
-    public enum SendKind { Success, Adopt, Retryable, Terminal, StaleRun }
-
     public sealed class SendResult
     {
         public SendKind Kind { get; set; }
