@@ -53,6 +53,7 @@ public sealed class PluginTests : IDisposable
     [Fact]
     public void SpawnBossKillAndDeathAreQueuedWhileNoKeyIsSet()
     {
+        File.WriteAllText(Path.Combine(_dir, "app.valheimhub.capture.cfg"), "[Hub]\nBaseUrl = http://127.0.0.1:9\n");
         var plugin = Load();
         var player = new Player("Ragnar");
         Player.m_localPlayer = player;
@@ -66,10 +67,11 @@ public sealed class PluginTests : IDisposable
         player.m_biome = Biome.BlackForest;
         player.m_dead = true;
         Call(plugin, "Update");
+        Thread.Sleep(200); // time for a send, had one started, to fail against the closed port
 
         var queue = plugin.Engine.State.Queue;
         Assert.Equal(new[] { "run_start", "boss_kill", "death" }, queue.Select(q => q.Kind));
-        Assert.All(queue, q => Assert.Equal(("Ragnar", "pending"), (q.CharacterId, q.Status)));
+        Assert.All(queue, q => Assert.Equal(("Ragnar", "pending", 0), (q.CharacterId, q.Status, q.Attempts)));
         Assert.Equal("Eikthyr", queue[1].BossName);
         Assert.Equal(("Troll", "Troll", "Black Forest"), (queue[2].CauseRaw, queue[2].CauseCategory, queue[2].Biome));
     }
