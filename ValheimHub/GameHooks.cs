@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
-#nullable disable
-
 namespace ValheimHub;
 
 // the game members below are looked up by name: Player.m_localPlayer,
@@ -103,7 +101,7 @@ internal static class GameHooks
             const BindingFlags either = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
             // The property is tried before the field. Either may hold the singleton depending on
             // how the type declares it.
-            object znetInstance = (object)znet.GetProperty("instance", either)?.GetValue(null) ?? znet.GetField("instance", either)?.GetValue(null);
+            object znetInstance = znet.GetProperty("instance", either)?.GetValue(null) ?? znet.GetField("instance", either)?.GetValue(null);
             if (znetInstance == null) return null;
 
             MethodInfo getWorld = FindMethod(znetInstance.GetType(), "GetWorld");
@@ -128,14 +126,14 @@ internal static class GameHooks
             Type type = FindType("Version");
             if (type == null) return null;
             const BindingFlags either = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            object current = (object)type.GetProperty("CurrentVersion", either)?.GetValue(null) ?? type.GetField("CurrentVersion", either)?.GetValue(null);
+            object current = type.GetProperty("CurrentVersion", either)?.GetValue(null) ?? type.GetField("CurrentVersion", either)?.GetValue(null);
 
             string raw = current?.ToString();
             // When CurrentVersion does not override ToString, it returns just the type name, which
             // holds no digits. That case and an empty value fall back to GetVersionString. If
             // current is null, raw is null and the first test short-circuits, so current.GetType()
             // is never reached.
-            if ((string.IsNullOrWhiteSpace(raw) || raw == current.GetType().Name) || !ContainsDigit(raw))
+            if (string.IsNullOrWhiteSpace(raw) || raw == current.GetType().Name || !ContainsDigit(raw))
             {
                 raw = VersionString(type);
             }
@@ -157,7 +155,7 @@ internal static class GameHooks
             Type zones = FindType("ZoneSystem");
             if (zones == null) { unresolved = true; return null; }
             const BindingFlags either = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            object zonesInstance = (object)zones.GetProperty("instance", either)?.GetValue(null) ?? zones.GetField("instance", either)?.GetValue(null);
+            object zonesInstance = zones.GetProperty("instance", either)?.GetValue(null) ?? zones.GetField("instance", either)?.GetValue(null);
             // A missing instance is not reported as unresolved: before a world loads the type
             // exists but has no instance yet, and the next poll tries again.
             if (zonesInstance == null) return null;
@@ -171,8 +169,7 @@ internal static class GameHooks
                 foreach (string key in CaptureMaps.BossKeys)
                 {
                     object answer = getGlobalKey.Invoke(zonesInstance, ArgsFor(getGlobalKey, key));
-                    bool present = answer is bool b && b;
-                    if (present) found.Add(key);
+                    if (answer is bool present && present) found.Add(key);
                 }
                 return found;
             }
@@ -302,7 +299,7 @@ internal static class GameHooks
             Type type = FindType("Localization");
             if (type == null) return raw;
             const BindingFlags either = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            object instance = (object)type.GetProperty("instance", either)?.GetValue(null) ?? type.GetField("instance", either)?.GetValue(null);
+            object instance = type.GetProperty("instance", either)?.GetValue(null) ?? type.GetField("instance", either)?.GetValue(null);
             if (instance == null) return raw;
 
             MethodInfo localize = FindMethod(instance.GetType(), "Localize", typeof(string));

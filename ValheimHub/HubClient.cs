@@ -137,7 +137,7 @@ namespace ValheimHub
             private JsonValue ReadNumber()
             {
                 int start = _index;
-                if (Take('-')) { }
+                Take('-');
                 if (_index >= _text.Length || !char.IsDigit(_text[_index])) { throw new FormatException(); }
                 while (_index < _text.Length && char.IsDigit(_text[_index])) _index++;
                 if (Take('.')) { while (_index < _text.Length && char.IsDigit(_text[_index])) _index++; }
@@ -318,7 +318,7 @@ namespace ValheimHub
             JsonWriter payload = new JsonWriter();
             payload.String("idempotency_id", item.Id);
             // With no run id the field is omitted, not sent as null.
-            payload.Number("run_id", item.RunId.HasValue ? item.RunId.Value : (int?)null);
+            payload.Number("run_id", item.RunId);
             payload.String("occurred_at", item.OccurredAt);
             payload.Number("duration_seconds", item.DurationSeconds);
             payload.Bool("duration_approx", item.DurationApprox);
@@ -336,7 +336,7 @@ namespace ValheimHub
         {
             JsonWriter payload = new JsonWriter();
             payload.String("idempotency_id", item.Id);
-            payload.Number("run_id", item.RunId.HasValue ? item.RunId.Value : (int?)null);
+            payload.Number("run_id", item.RunId);
             payload.String("boss_name", item.BossName);
             payload.String("occurred_at", item.OccurredAt);
             payload.Number("offset_seconds", item.OffsetSeconds);

@@ -23,14 +23,13 @@ namespace ValheimHub
                 var root = JsonValue.Parse(File.ReadAllText(Path));
                 if (root?.Object == null) return new HubState();
 
-                var state = new HubState
+                return new HubState
                 {
                     Slug = root.Str("Slug"),
                     IngestKey = root.Str("IngestKey"),
                     Characters = ReadCharacters(root.Get("Characters")),
                     Queue = ReadQueue(root.Get("Queue")),
                 };
-                return state;
             }
             catch (Exception)
             {
